@@ -1,0 +1,62 @@
+using System.Windows;
+using System.Windows.Controls;
+using Newtonsoft.Json;
+using log4net;
+using ThoughtWorks.QRCode.Codec.Data;
+using ThoughtWorks.QRCode.Codec;
+using System.Drawing.Imaging;
+using System.Security.Cryptography;
+
+namespace LoginQueryTicketPrinting.control
+{
+    /// <summary>
+    /// StaffLogin.xaml 的交互逻辑
+    /// </summary>
+    public partial class StaffLogin : UserControl
+    {
+        public StaffLogin()
+        {
+            this.InitializeComponent();
+        }
+
+        public void TDCodeGenerae_Click(object sender, RoutedEventArgs e)
+        {
+            // 已经登录，则要停止定时任务
+            if (StaffSessionLogin.CurrentState == LoginState.LOGINSUCCSEE)
+            {
+                StaffSessionLogin.DisbelQueryAndSetting();
+            }
+
+            LoginRequest loginReq = new LoginRequest();
+            StaffSessionLogin.SLoginMsgStored.RequestInfo = loginReq;
+
+            if (StaffSessionLogin.SecurityLogin() == 0)
+            {
+                tdImage.Source = Utility.CreateTDCode(StaffSessionLogin.SLoginMsgStored.ResponseInfo.QrCodeUrl, 5);
+                TDcodVisibile();
+                tips_msg.Visibility = Visibility.Visible;
+                GetTDcode.Visibility = Visibility.Hidden;
+
+                StaffSessionLogin.CheckDispatcherTimer.Start();
+            }
+		}
+
+        public void GetTDCodeVisible()
+        {
+            GetTDcode.Visibility = Visibility.Visible;
+        }
+
+        public void TDcodVisibile()
+        {
+            tdImage.Visibility = Visibility.Visible;
+        }
+
+        public void TDCodeVisibilityCollapsed()
+        {
+            GetTDcode.Visibility = Visibility.Collapsed;
+            tdImage.Visibility = Visibility.Collapsed;
+        }
+
+        public SessionLogin StaffSessionLogin { set; get; }
+    }
+}
