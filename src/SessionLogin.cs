@@ -48,7 +48,7 @@ namespace LoginQueryTicketPrinting
         public void ClearSessionLogin()
         {
             CheckDispatcherTimer.Stop();
-            LoginManagerType = ManagerType.NULL;
+            LoginManagerType = ManagerType.kManagerTypeNotManager;
         }
 
         public int SecurityLogin()
@@ -138,7 +138,7 @@ namespace LoginQueryTicketPrinting
             if (!(bool)Localcfm)
             {
                 var managerTypes = SLoginMsgStored.OrderQueryInfo.ManagerType;
-                if(!managerTypes.Contains((int)ManagerType.SHOPMANAGER) && !managerTypes.Contains((int)ManagerType.MERCHANT) )
+                if(!managerTypes.Contains((int)ManagerType.kManagerTypeShopManager) && !managerTypes.Contains((int)ManagerType.kManagerTypeMchManager) )
                 {
                     MessageBox.Show("登陆用户不具有配置权限");
                     return;

@@ -8,7 +8,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using LoginQueryTicketPrinting.parser;
 using Microsoft.Win32;
 
 namespace LoginQueryTicketPrinting.control

@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Newtonsoft.Json;
 using log4net;
-using ThoughtWorks.QRCode.Codec.Data;
 using ThoughtWorks.QRCode.Codec;
 using System.Drawing.Imaging;
 using System.Security.Cryptography;
