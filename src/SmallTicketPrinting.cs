@@ -23,6 +23,7 @@ namespace LoginQueryTicketPrinting
         static List<my_PayOrder> orderDetail = new List<my_PayOrder>();
         public static string printer_name;//终端打印机名
         public static string shop_name;
+        public static string time_url = "https://www.baidu.com";//取网络时间的网址
         static Mutex mutex = new Mutex();
         static int stop_flag = 0;
 
@@ -38,7 +39,7 @@ namespace LoginQueryTicketPrinting
             string datetime = string.Empty;
             try
             {
-                wrt = WebRequest.Create("https://www.baidu.com");
+                wrt = WebRequest.Create(time_url);
                 wrt.Timeout = 3000;
                 wrt.Credentials = CredentialCache.DefaultCredentials;
                 wrp = wrt.GetResponse();
