@@ -40,6 +40,11 @@ namespace LoginQueryTicketPrinting
 
         public void Login_Click(object sender, RoutedEventArgs e)
         {
+            if (_sessionLogin.CurrentState != LoginState.LOGINCHECK)
+            {
+                StaffLoginPage.TDCodeVisibilityCollapsed();
+                StaffLoginPage.GetTDCodeVisible();
+            }
             ShowPage(StaffLoginPage);
         }
 

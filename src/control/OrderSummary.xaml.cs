@@ -263,6 +263,7 @@ namespace LoginQueryTicketPrinting.control
         public void ShopBinding()
         {
             List<QueryInfo.ShopInfo> binded_shops = SummarySessionLogin.SLoginMsgStored.OrderQueryInfo.ShopInfos;
+            MultiShopSelect.Items.Clear();
             if (binded_shops.Count != 0)
             {
                 CheckBox AllShopCheckBox = new CheckBox()
