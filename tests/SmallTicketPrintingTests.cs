@@ -63,7 +63,7 @@ namespace LoginQueryTicketPrinting.Tests
             var second = CloudPayStub.Order("S001", 1, 1, 2, 500, 2, now.AddSeconds(-1));
             var refund = CloudPayStub.Order("S001", 1, 2, 1, 700, 2, now);
             var otherShop = CloudPayStub.Order("S002", 1, 1, 1, 900, 2, now);
-            using (new CloudPayStub(new JArray(first, second, refund, otherShop)))
+            using (var stub = new CloudPayStub(new JArray(first, second, refund, otherShop)))
             using (TimePage())
             {
                 SmallTicketPrinting.printer_name = PdfPrinter.Name;
@@ -86,6 +86,12 @@ namespace LoginQueryTicketPrinting.Tests
                     SmallTicketPrinting.printer_stop();
                     Thread.Sleep(2500);
                 }
+
+                var data = JObject.Parse(File.ReadAllText(stub.DataPath));
+                ((JArray)data["orders"]).Add(CloudPayStub.Order("S001", 1, 1, 1, 800, 2, DateTime.Now));
+                File.WriteAllText(stub.DataPath, data.ToString());
+                Thread.Sleep(2000);
+                Assert.Equal(jobsBefore + 2, PdfPrinter.JobCount());
             }
         }
     }
