@@ -11,6 +11,11 @@ namespace LoginQueryTicketPrinting
         private readonly SessionLogin _sessionLogin;
         private ProxySettingWindows _proxySettingWindow;
 
+        private Button[] FunctionMenus
+        {
+            get { return new[] { OrderQuery_Menu, OrderSummary_Menu, SoftWareSetting_Menu }; }
+        }
+
         public MainWindow()
         {
             InitializeComponent();
@@ -76,7 +81,7 @@ namespace LoginQueryTicketPrinting
 
         public void MenuEnabled()
         {
-            foreach (Button menu in new[] { OrderQuery_Menu, OrderSummary_Menu, SoftWareSetting_Menu })
+            foreach (Button menu in FunctionMenus)
             {
                 menu.Visibility = Visibility.Visible;
                 menu.IsEnabled = true;
@@ -92,7 +97,7 @@ namespace LoginQueryTicketPrinting
 
         public void MenuVisibilityClepased()
         {
-            foreach (Button menu in new[] { OrderQuery_Menu, OrderSummary_Menu, SoftWareSetting_Menu })
+            foreach (Button menu in FunctionMenus)
             {
                 menu.Visibility = Visibility.Collapsed;
             }

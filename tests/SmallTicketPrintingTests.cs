@@ -41,14 +41,13 @@ namespace LoginQueryTicketPrinting.Tests
             return listener;
         }
 
-        private static string WaitForFile(string path, Func<string, bool> done)
+        private static void WaitForFile(string path, Func<string, bool> done)
         {
             for (int i = 0; i < 60; i++)
             {
-                string text = File.Exists(path) ? File.ReadAllText(path) : "";
-                if (done(text))
+                if (done(File.Exists(path) ? File.ReadAllText(path) : ""))
                 {
-                    return text;
+                    return;
                 }
                 Thread.Sleep(500);
             }
