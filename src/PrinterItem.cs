@@ -39,8 +39,9 @@ namespace LoginQueryTicketPrinting
             foreach (var item in rows)
             {
                 RectangleF name_area = new RectangleF(0, y_pos, Width(), graphic.MeasureString(item, WordFond).Height);
-                graphic.DrawString(item, WordFond, new SolidBrush(Color.Black), name_area,
-                    new StringFormat { Alignment = Alignment });
+                using (var brush = new SolidBrush(Color.Black))
+                using (var format = new StringFormat { Alignment = Alignment })
+                    graphic.DrawString(item, WordFond, brush, name_area, format);
                 y_pos += graphic.MeasureString(item, WordFond).Height;
             }
 
@@ -70,7 +71,7 @@ namespace LoginQueryTicketPrinting
                 else if (rowEnd + 1 < text.Length && text.Substring(rowEnd, 1) == "\n")
                 {
                     rows.Add(text.Substring(rowStart, rowEnd - rowStart));
-                    rowEnd = i = i + 1;
+                    rowEnd = i + 1;
                     rowStart = rowEnd;
                 }
                 //一行字符填满

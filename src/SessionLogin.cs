@@ -208,6 +208,7 @@ namespace LoginQueryTicketPrinting
             }
             catch (Exception esx)
             {
+                MessageBox.Show("无法保存信息到本地: " + esx.Message, "", MessageBoxButton.OK);
                 log.Error("无法保存信息到本地: "+esx.Message);
             }
             return -1;

@@ -255,9 +255,9 @@ namespace LoginQueryTicketPrinting
                 //reverse search order, print those not yet recorded in file
                 for (int i = order.Count - 1; i >= 0; i--)
                 {
-                    if (col.Contains(order[i].transaction_id) == false)
+                    if (col.Contains(order[i].transaction_id) == false && printReceipt(order[i]) != 0)
                     {
-                        printReceipt(order[i]);
+                        order.RemoveAt(i);
                     }
                 }
 
@@ -333,6 +333,7 @@ namespace LoginQueryTicketPrinting
                 ev.HasMorePages = true;
             else
                 ev.HasMorePages = false;
+            BodyFont.Dispose();
         }
         static string input_process(my_PayOrder iterm)
         {

@@ -66,9 +66,23 @@ namespace LoginQueryTicketPrinting
                 QRCodeErrorCorrect = QRCodeEncoder.ERROR_CORRECTION.M,
             };
 
-            var bitmap = new Bitmap(qrCodeEncoder.Encode(content));
-            return Imaging.CreateBitmapSourceFromHBitmap(bitmap.GetHbitmap(), IntPtr.Zero, Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+            using (var image = qrCodeEncoder.Encode(content))
+            using (var bitmap = new Bitmap(image))
+            {
+                IntPtr hbitmap = bitmap.GetHbitmap();
+                try
+                {
+                    return Imaging.CreateBitmapSourceFromHBitmap(hbitmap, IntPtr.Zero, Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+                }
+                finally
+                {
+                    DeleteObject(hbitmap);
+                }
+            }
         }
+
+        [System.Runtime.InteropServices.DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(IntPtr hObject);
 
         public static long GetTimestamp(DateTime dateTime)
         {

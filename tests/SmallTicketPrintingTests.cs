@@ -55,7 +55,7 @@ namespace LoginQueryTicketPrinting.Tests
         }
 
         [Fact]
-        public void NewPayOrdersOfTheShopPrintOnceEach()
+        public void NewPayOrdersOfTheShopPrintOnceEachOnceThePrinterWorks()
         {
             DateTime now = DateTime.Now;
             var first = CloudPayStub.Order("S001", 1, 1, 1, 1234, 2, now);
@@ -65,13 +65,17 @@ namespace LoginQueryTicketPrinting.Tests
             using (var stub = new CloudPayStub(new JArray(first, second, refund, otherShop)))
             using (TimePage())
             {
-                SmallTicketPrinting.printer_name = PdfPrinter.Name;
+                SmallTicketPrinting.printer_name = "NoSuchPrinter";
                 SmallTicketPrinting.shop_name = "南山店" + now.Ticks % 100000000;
                 int jobsBefore = PdfPrinter.JobCount();
                 SmallTicketPrinting.printer_start("S001");
                 try
                 {
                     string[] printed = { (string)first["transaction_id"], (string)second["transaction_id"] };
+                    WaitForFile("order_info.txt", text => File.Exists("order_info.txt"));
+                    Thread.Sleep(1500);
+                    Assert.Empty(File.ReadAllText("order_info.txt"));
+                    SmallTicketPrinting.printer_name = PdfPrinter.Name;
                     WaitForFile("order_info.txt", text => printed.All(text.Contains));
                     PdfPrinter.WaitForText("付款金额", "12.34", SmallTicketPrinting.shop_name, (string)first["out_trade_no"]);
                     Assert.Equal(jobsBefore + 2, PdfPrinter.JobCount());

@@ -30,6 +30,7 @@ namespace LoginQueryTicketPrinting.Tests
             print.AddItem(new StringPrinterItem { PrintWords = "总    计：12.34元" });
             print.AddItem(new StringPrinterItem { PrintWords = "-------------------------------------------", LineFeed = false });
             print.AddItem(new StringPrinterItem { PrintWords = "由示例服务商提供收银服务" });
+            print.AddItem(new StringPrinterItem { PrintWords = "备注：\n无" });
             print.Print();
 
             string text = PdfPrinter.WaitForText(orderNo, "南山店", "12.34");
@@ -38,6 +39,7 @@ namespace LoginQueryTicketPrinting.Tests
             Assert.Contains(lines, line => line.Contains("收 银 员") && line.Contains("张三"));
             Assert.DoesNotContain(lines, line => line.Contains(longNo));
             Assert.Contains(longNo, string.Concat(lines.Select(line => line.Trim())));
+            Assert.Contains(lines, line => line.Trim() == "无");
         }
     }
 }

@@ -443,7 +443,7 @@ namespace LoginQueryTicketPrinting.control
 	                var shopName = _shopDisplay[ShopName_Box.SelectedIndex].ShopName;
 	                print.AddItem(new StringPrinterItem {PrintWords = "门    店：" + shopName});
 	                string staffName = null;
-	                if (StaffNameAndId.SelectedIndex == 0)
+	                if (StaffNameAndId.SelectedIndex == 0 || _request.staff_id == null)
 	                    staffName = "全部";
 	                else
 	                {
@@ -713,7 +713,9 @@ namespace LoginQueryTicketPrinting.control
                         {
                             DispatcherOwner.Dispatcher.BeginInvoke(new Action(() =>
                             {
-                                double totalAmount = resp.overview.TotalAmount - resp.overview.revoke_amount / 100.0;
+                                double totalAmount = Request.query_order_type == 1
+                                    ? resp.overview.TotalAmount - resp.overview.revoke_amount / 100.0
+                                    : resp.overview.RefundFeeDisplay;
                                 string fileName = FileNameHalfPart() + "总量" +
                                                   resp.TotalCount + "笔_总额" + totalAmount + "元";
                                 HashSet<string> titles;
@@ -744,6 +746,7 @@ namespace LoginQueryTicketPrinting.control
                             log.Error("订单明细导出请求结果未知，继续查询" + e);
                             _count++;
                             PluginBackGroundWork.GetInstance().AddTask(this);
+                            break;
                         }
                         else
                         {

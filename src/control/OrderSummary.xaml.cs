@@ -54,7 +54,7 @@ namespace LoginQueryTicketPrinting.control
                     if (is_export)
                     {
                         Items.AddRange(resp.details);
-                        if (Items.Count == resp.total_count)
+                        if (Request.page_num * Request.page_size >= resp.total_count)
                         {
                             ExportToFile();
                         }else
@@ -375,7 +375,7 @@ namespace LoginQueryTicketPrinting.control
             {
                 pay_platform = PayPlanform_Box.SelectedIndex,
                 trade_type = trade_type,
-                start_time = (ulong)Utility.GetTimestamp(StartTime_Picker.SelectedDate.Value),
+                start_time = start_time_opt == null ? 0 : (ulong)Utility.GetTimestamp(start_time_opt.Value),
                 end_time = (ulong)Utility.GetTimestamp(EndTime_Picker.SelectedDate.Value),
                 page_size = (uint)DisPlayPageSize(),
                 shops = queryShops,
@@ -566,8 +566,8 @@ namespace LoginQueryTicketPrinting.control
             var pay_plat = (PayPlanform_Box.SelectedItem as ComboBoxItem).Content as string;
             var trade_type = (TradeType_Box.SelectedItem as ComboBoxItem).Content as string;
             var fil_name = ((pay_plat == "全部" ? "" : pay_plat + "_") + (trade_type == "全部" ? "" : trade_type + "_"))
-                + StartTime_Picker.SelectedDate.Value.ToString("yyyyMMdd", System.Globalization.DateTimeFormatInfo.InvariantInfo) + "_"
-                + EndTime_Picker.SelectedDate.Value.ToString("yyyyMMdd", System.Globalization.DateTimeFormatInfo.InvariantInfo);
+                + StartTime_Picker.SelectedDate?.ToString("yyyyMMdd", System.Globalization.DateTimeFormatInfo.InvariantInfo) + "_"
+                + EndTime_Picker.SelectedDate?.ToString("yyyyMMdd", System.Globalization.DateTimeFormatInfo.InvariantInfo);
             var sfd = new Microsoft.Win32.SaveFileDialog()
             {
                 FileName = fil_name + ".xlsx",
