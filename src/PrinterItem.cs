@@ -39,9 +39,10 @@ namespace LoginQueryTicketPrinting
             foreach (var item in rows)
             {
                 RectangleF name_area = new RectangleF(0, y_pos, Width(), graphic.MeasureString(item, WordFond).Height);
-                using (var brush = new SolidBrush(Color.Black))
                 using (var format = new StringFormat { Alignment = Alignment })
-                    graphic.DrawString(item, WordFond, brush, name_area, format);
+                {
+                    graphic.DrawString(item, WordFond, Brushes.Black, name_area, format);
+                }
                 y_pos += graphic.MeasureString(item, WordFond).Height;
             }
 

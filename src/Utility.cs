@@ -10,6 +10,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using ThoughtWorks.QRCode.Codec;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.IO;
 using Microsoft.Win32;
 using OfficeOpenXml;
@@ -81,7 +82,7 @@ namespace LoginQueryTicketPrinting
             }
         }
 
-        [System.Runtime.InteropServices.DllImport("gdi32.dll")]
+        [DllImport("gdi32.dll")]
         private static extern bool DeleteObject(IntPtr hObject);
 
         public static long GetTimestamp(DateTime dateTime)
