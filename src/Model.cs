@@ -129,7 +129,7 @@ namespace LoginQueryTicketPrinting
         /// </summary>
         public bool IsOnlyStaff()
         {
-            return ManagerType.Count == 1 && ManagerType.Contains(3);
+            return ManagerType.Count == 1 && ManagerType.Contains((int)LoginQueryTicketPrinting.ManagerType.kManagerTypeShopStaff);
         }
 
         public string StaffName { get; set; } = unknown;

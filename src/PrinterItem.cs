@@ -51,7 +51,7 @@ namespace LoginQueryTicketPrinting
 
         private float Width()
         {
-            return (float)((LocalConfigureFileMeta.GetObject().StoredMsg.print_width_type - 10) / 25.4 * 72);
+            return (float)(Utility.MillimeterToInch(LocalConfigureFileMeta.GetObject().StoredMsg.print_width_type - 10) * 72);
         }
         private List<string> GetStringRows(Graphics graphic, Font font, string text, float width)
         {

@@ -174,18 +174,18 @@ namespace LoginQueryTicketPrinting
                     item.trade_type = req.trade_type;
                     String shopName = queryInfo.GetShopName(item.out_shop_id);
                     item.shop_name = shopName != null ? shopName : "_";
-                    if (req.stat_role == 12) {
+                    if (req.stat_role == (int)StateRole.kRoleShop) {
                         item.StartTime = Utility.NewDate((long)req.start_time).ToString("yyyy年MM月dd日", System.Globalization.DateTimeFormatInfo.InvariantInfo);
                         item.EndTime = Utility.NewDate((long)req.end_time).ToString("yyyy年MM月dd日", System.Globalization.DateTimeFormatInfo.InvariantInfo);
-                    } else if(req.stat_type == 9) {
+                    } else if(req.stat_type == (int)StateType.kDailyEach) {
                         DateTime dt = Utility.NewDate((long)item.date);
                         item.StartTime = dt.ToString("yyyy年MM月dd日", System.Globalization.DateTimeFormatInfo.InvariantInfo);
                         item.EndTime = dt.AddDays(1).ToString("yyyy年MM月dd日", System.Globalization.DateTimeFormatInfo.InvariantInfo);
-                    }else if (req.stat_type == 10) {
+                    }else if (req.stat_type == (int)StateType.kWeeklyEach) {
                         DateTime dt = Utility.NewDate((long)item.date);
                         item.StartTime = dt.ToString("yyyy年MM月dd日", System.Globalization.DateTimeFormatInfo.InvariantInfo);
                         item.EndTime = dt.AddDays(7).ToString("yyyy年MM月dd日", System.Globalization.DateTimeFormatInfo.InvariantInfo);
-                    } else if (req.stat_type == 11)
+                    } else if (req.stat_type == (int)StateType.kMonthlyEach)
                     {
                         DateTime dt = Utility.NewDate((long)item.date);
                         item.StartTime = dt.ToString("yyyy年MM月dd日", System.Globalization.DateTimeFormatInfo.InvariantInfo);

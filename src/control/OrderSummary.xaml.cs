@@ -79,12 +79,12 @@ namespace LoginQueryTicketPrinting.control
                             {
                                 SummaryControl.InsertOverview(resp);
                             }
-                            if(Request.stat_role == 12)
+                            if(Request.stat_role == (int)StateRole.kRoleShop)
                             {
                                 SummaryControl.QuerySummaryTable.ItemsSource = resp.details;
                                 SummaryControl.QueryHistoryTable.Visibility = Visibility.Collapsed;
                                 SummaryControl.QuerySummaryTable.Visibility = Visibility.Visible;
-                            }else if(Request.stat_role == 11)
+                            }else if(Request.stat_role == (int)StateRole.kRoleSubMch)
                             {
                                 SummaryControl.QueryHistoryTable.ItemsSource = resp.details;
                                 SummaryControl.QuerySummaryTable.Visibility = Visibility.Collapsed;
@@ -134,7 +134,7 @@ namespace LoginQueryTicketPrinting.control
                             "refund_amount","_totalFee","net_amount","success_amount","revoke_amount",
                             "pay_settle_amount","revoke_settle_amount","refund_settle_amount","date"
                         };
-                        if(Request.stat_role == 11)
+                        if(Request.stat_role == (int)StateRole.kRoleSubMch)
                         {
                             skip.Add("shop_name");
                             skip.Add("out_shop_id");
@@ -150,7 +150,7 @@ namespace LoginQueryTicketPrinting.control
                             {"RevokeSettleAmount","撤单成功结算金额"},{"PaySettleAmount","扣款成功结算金额"},{"RefundSettleAmount","退款结算金额"},
                             {"revoke_count","撤单笔数"},{"RevokeAmount","撤单金额"},{"distinct_payer_count","不同顾客数"}
                         };
-                        if (Request.stat_role == 11)
+                        if (Request.stat_role == (int)StateRole.kRoleSubMch)
                         {
                             mapDict.Remove("shop_name");
                             mapDict.Remove("out_shop_id");
@@ -347,8 +347,8 @@ namespace LoginQueryTicketPrinting.control
             int stat_type = 0;
             if(DisplayDimension.SelectedIndex == 1)
             {
-                stat_type = TimeGranularity_Box.SelectedIndex == 0 ? 9 : (TimeGranularity_Box.SelectedIndex == 1 ? 10 : 11);
-                stat_role = 11;
+                stat_type = (int)(TimeGranularity_Box.SelectedIndex == 0 ? StateType.kDailyEach : (TimeGranularity_Box.SelectedIndex == 1 ? StateType.kWeeklyEach : StateType.kMonthlyEach));
+                stat_role = (int)StateRole.kRoleSubMch;
                 for (int i = 1; i < MultiShopSelect.Items.Count; i++)
                 {
                     if ((MultiShopSelect.Items[i] as CheckBox).IsChecked == true)
@@ -359,8 +359,8 @@ namespace LoginQueryTicketPrinting.control
             }
             else
             {
-                stat_type = 5;
-                stat_role = 12;
+                stat_type = (int)StateType.kDailySum;
+                stat_role = (int)StateRole.kRoleShop;
                 foreach (QueryInfo.ShopInfo shopInfo in queryInfo.ShopInfos)
                 {
                     queryShops.Add(shopInfo.ShopId);
