@@ -88,7 +88,7 @@ namespace LoginQueryTicketPrinting
 
         public string authenKey { get; set; }
 
-        public string deviveId { get; set; }
+        public string deviceId { get; set; }
 
         public void Clear()
         {
@@ -96,7 +96,7 @@ namespace LoginQueryTicketPrinting
             ResponseInfo = null;
             CheckRespInfo = null;
             authenKey = null;
-            deviveId = null;
+            deviceId = null;
         }
     }
 

@@ -95,7 +95,7 @@ namespace LoginQueryTicketPrinting
             }
         }
 
-        public void MenuVisibilityClepased()
+        public void MenuVisibilityCollapsed()
         {
             foreach (Button menu in FunctionMenus)
             {

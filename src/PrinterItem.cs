@@ -17,7 +17,7 @@ namespace LoginQueryTicketPrinting
         public string PrintWords { get; set; }
         public bool LineFeed { get; set; } = true;
 
-        public Font WordFond = new Font("新宋体", 9);//内容字体
+        public Font WordFont = new Font("新宋体", 9);//内容字体
 
         public float leftMargin = 0;
         public float TopMargin = 0;
@@ -29,7 +29,7 @@ namespace LoginQueryTicketPrinting
             List<String> rows = new List<string>();
             if (LineFeed)
             {
-                rows = GetStringRows(graphic, WordFond, PrintWords, Width());
+                rows = GetStringRows(graphic, WordFont, PrintWords, Width());
             }
             else
             {
@@ -38,12 +38,12 @@ namespace LoginQueryTicketPrinting
 
             foreach (var item in rows)
             {
-                RectangleF name_area = new RectangleF(0, y_pos, Width(), graphic.MeasureString(item, WordFond).Height);
+                RectangleF name_area = new RectangleF(0, y_pos, Width(), graphic.MeasureString(item, WordFont).Height);
                 using (var format = new StringFormat { Alignment = Alignment })
                 {
-                    graphic.DrawString(item, WordFond, Brushes.Black, name_area, format);
+                    graphic.DrawString(item, WordFont, Brushes.Black, name_area, format);
                 }
-                y_pos += graphic.MeasureString(item, WordFond).Height;
+                y_pos += graphic.MeasureString(item, WordFont).Height;
             }
 
             return y_pos;

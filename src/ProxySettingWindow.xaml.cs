@@ -29,7 +29,7 @@ namespace LoginQueryTicketPrinting
             this.Hide();
         }
 
-        private void ProxyCancle_Click(object sender, System.Windows.RoutedEventArgs e)
+        private void ProxyCancel_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             this.Hide();
         }

@@ -8,7 +8,7 @@ namespace LoginQueryTicketPrinting
 {
     public class SDKException : Exception
     {
-        public SDKException(string decription, int errcode) : base(decription)
+        public SDKException(string description, int errcode) : base(description)
         {
             ErrCode = errcode;
         }

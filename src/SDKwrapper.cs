@@ -86,7 +86,7 @@ namespace LoginQueryTicketPrinting
             }
             throw new SDKException(GetErrMsg(), ret);
         }
-        public static void CloudPayScurityInit(string init)
+        public static void CloudPaySecurityInit(string init)
         {
             int ret = cloud_pay_security_init(Utility.String2Utf8(init));
             if (ret != 0)
@@ -147,7 +147,7 @@ namespace LoginQueryTicketPrinting
             throw new SDKException(GetErrMsg(), ret);
         }
 
-        public static OrderSummaryResponse OrderSummryAllSDK(OrderSummaryRequest req) {
+        public static OrderSummaryResponse OrderSummaryAllSDK(OrderSummaryRequest req) {
             OrderSummaryResponse allSdk;
             byte[] buf = new byte[req.page_size * 64 * 1024];
             string reqJson = Utility.GetJson<OrderSummaryRequest>(req);

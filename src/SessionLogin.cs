@@ -15,19 +15,19 @@ namespace LoginQueryTicketPrinting
 
         private const int _tdExpiredTime = 1000 * 60 * 5;
         private const int _loginPollingtimes = 1800;
-        private const int _loginPoolingInterval = 500;
+        private const int _loginPollingInterval = 500;
 
 
         public LoginMsgStored SLoginMsgStored { get; set; } = new LoginMsgStored();
         public ManagerType LoginManagerType;
 
-        public DispatcherTimer CheckDispatcherTimer { get; set; } = new DispatcherTimer() { Interval = TimeSpan.FromMilliseconds(_loginPoolingInterval) };
+        public DispatcherTimer CheckDispatcherTimer { get; set; } = new DispatcherTimer() { Interval = TimeSpan.FromMilliseconds(_loginPollingInterval) };
 
         private MainWindow _mainWindow;
 
-        public SessionLogin(MainWindow nw)
+        public SessionLogin(MainWindow mainWindow)
         {
-            _mainWindow = nw;
+            _mainWindow = mainWindow;
             CheckDispatcherTimer.Tick += LoginCheckTimerHandler;
             SDKwrapper.Session = this;
         }
@@ -193,7 +193,7 @@ namespace LoginQueryTicketPrinting
             try
             {
                 log.Info("配置信息为: " + MaskSecrets(initInfo));
-                SDKwrapper.CloudPayScurityInit(initInfo);
+                SDKwrapper.CloudPaySecurityInit(initInfo);
                 String subMchName = SLoginMsgStored.CheckRespInfo.GetValue("$.sub_mch_info.merchant_name");
 
                 Localcfm.Store(SLoginMsgStored.CheckRespInfo);
@@ -242,9 +242,9 @@ namespace LoginQueryTicketPrinting
             _mainWindow.SetButtonNormal(_mainWindow.Login_Menu);
         }
 
-        public void DisbelQueryAndSetting()
+        public void DisableQueryAndSetting()
         {
-            _mainWindow.MenuVisibilityClepased();
+            _mainWindow.MenuVisibilityCollapsed();
             return;
 
         }

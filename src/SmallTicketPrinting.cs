@@ -273,10 +273,10 @@ namespace LoginQueryTicketPrinting
         }
 
         // 小票打印机输出
-        public static int printReceipt(my_PayOrder iterm)
+        public static int printReceipt(my_PayOrder item)
         {
             int ret = 0;
-            string input = input_process(iterm);
+            string input = input_process(item);
 
             try
             {
@@ -335,15 +335,15 @@ namespace LoginQueryTicketPrinting
                 ev.HasMorePages = false;
             BodyFont.Dispose();
         }
-        static string input_process(my_PayOrder iterm)
+        static string input_process(my_PayOrder item)
         {
             int linelength = 26;
             StringBuilder ss = new StringBuilder();
             line_process(shop_name, linelength,'m',ref ss);
             line_process("", linelength,'l',ref ss);
-            line_process("付款金额:   " + (double)(iterm.total_fee) / 100, linelength, 'l', ref ss);
+            line_process("付款金额:   " + (double)(item.total_fee) / 100, linelength, 'l', ref ss);
             line_process("", linelength,'l',ref ss);
-            line_process("商户单号:" + iterm.out_trade_no, linelength,'l',ref ss);
+            line_process("商户单号:" + item.out_trade_no, linelength,'l',ref ss);
             return ss.ToString();
         }
         static void line_process(string s, int linelength,char align, ref StringBuilder sb)

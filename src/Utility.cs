@@ -143,23 +143,23 @@ namespace LoginQueryTicketPrinting
                         sb.Clear();
                         foreach (PropertyInfo property in properties)
                         {
-                            string tt;
+                            string value;
                             switch (property.Name)
                             {
                                 case "pay_platform":
-                                    tt = (int)property.GetValue(obj, null) == 1 ? "微信支付" : "支付宝";
+                                    value = (int)property.GetValue(obj, null) == 1 ? "微信支付" : "支付宝";
                                     break;
                                 case "order_type":
-                                    tt = (int)property.GetValue(obj, null) == 1 ? "支付单" : "退款单";
+                                    value = (int)property.GetValue(obj, null) == 1 ? "支付单" : "退款单";
                                     break;
                                 case "trade_type":
                                     int t = (int)property.GetValue(obj, null);
-                                    tt = t == 2 ? "一码支付" : (t == 1 ? "刷卡支付" : t.ToString());
+                                    value = t == 2 ? "一码支付" : (t == 1 ? "刷卡支付" : t.ToString());
                                     break;
                                 case "create_time":
                                 case "last_update_time":
                                 case "time_end":
-                                    tt = NewDate((long)(UInt64)property.GetValue(obj, null)).ToString();
+                                    value = NewDate((long)(UInt64)property.GetValue(obj, null)).ToString();
                                     break;
                                 case "total_fee":
                                 case "cash_fee":
@@ -169,13 +169,13 @@ namespace LoginQueryTicketPrinting
                                 case "cash_refund_fee":
                                 case "settlement_refund_fee":
                                 case "coupon_refund_fee":
-                                    tt = ((Int64)property.GetValue(obj, null) / 100.0).ToString();
+                                    value = ((Int64)property.GetValue(obj, null) / 100.0).ToString();
                                     break;
                                 default:
-                                    tt = property.GetValue(obj, null)?.ToString();
+                                    value = property.GetValue(obj, null)?.ToString();
                                     break;
                             }
-                            sb.Append(tt);
+                            sb.Append(value);
                             sb.Append(",");
                         }
                         sw.WriteLine(sb);
@@ -190,7 +190,7 @@ namespace LoginQueryTicketPrinting
             return false;
         }
 
-        public static bool SaveListtoXlsxwithFliter<T>(List<T> lst, string filePath, Dictionary<string, string> mapping, HashSet<string> fliter)
+        public static bool SaveListtoXlsxwithFilter<T>(List<T> lst, string filePath, Dictionary<string, string> mapping, HashSet<string> filter)
         {
             try
             {
@@ -202,7 +202,7 @@ namespace LoginQueryTicketPrinting
                     int j = 1; int i = 1;
                     foreach (PropertyInfo property in properties)
                     {
-                        if (!fliter.Contains(property.Name))
+                        if (!filter.Contains(property.Name))
                         {
                             ws.Cells[i, j].Value = mapping[property.Name];
                             j++;
@@ -213,47 +213,47 @@ namespace LoginQueryTicketPrinting
                         i++; j = 1;
                         foreach (PropertyInfo property in properties)
                         {
-                            if (!fliter.Contains(property.Name))//过滤
+                            if (!filter.Contains(property.Name))//过滤
                             {
-                                object tt;
+                                object value;
                                 var config = LocalConfigureFileMeta.GetObject().StoredMsg;
                                 switch (property.Name)
                                 {
                                     case "pay_platform":
-                                        tt = (int)property.GetValue(obj, null) == 1 ? "微信支付" : "支付宝";
+                                        value = (int)property.GetValue(obj, null) == 1 ? "微信支付" : "支付宝";
                                         break;
                                     case "out_mch_id":
-                                        tt = config.out_mch_id;
+                                        value = config.out_mch_id;
                                         break;
                                     case "out_merchant_name":
-                                        tt = config.out_merchant_name;
+                                        value = config.out_merchant_name;
                                         break;
                                     case "out_sub_mch_id":
-                                        tt = config.out_sub_mch_id;
+                                        value = config.out_sub_mch_id;
                                         break;
                                     case "out_sub_merchant_name":
-                                        tt = config.out_sub_merchant_name;
+                                        value = config.out_sub_merchant_name;
                                         break;
                                     case "order_type":
-                                        tt = (int)property.GetValue(obj, null) == 1 ? "支付单" : "退款单";
+                                        value = (int)property.GetValue(obj, null) == 1 ? "支付单" : "退款单";
                                         break;
                                     case "trade_type":
                                         int t = (int)property.GetValue(obj, null);
                                         var support_codes = LocalConfigureFileMeta.GetObject().TradeType;
-                                        tt = support_codes.ContainsKey(t) ? support_codes[t] : t.ToString();
+                                        value = support_codes.ContainsKey(t) ? support_codes[t] : t.ToString();
                                         break;
                                     case "create_time":
                                     case "last_update_time":
                                     case "time_end":
-                                        tt = NewDate((long)(UInt64)property.GetValue(obj, null)).ToString();
+                                        value = NewDate((long)(UInt64)property.GetValue(obj, null)).ToString();
                                         break;
                                     case "order_state":
                                         OrderDetailSdk order = obj as OrderDetailSdk;
-                                        tt = order.trade_type == 0 ? "未知" : LocalConfigureFileMeta.GetObject().GetState(order.pay_platform, order.order_type, order.order_state);
+                                        value = order.trade_type == 0 ? "未知" : LocalConfigureFileMeta.GetObject().GetState(order.pay_platform, order.order_type, order.order_state);
                                         break;
                                     case "refund_order_state":
                                         OrderDetailSdk refundorder = obj as OrderDetailSdk;
-                                        tt = refundorder.trade_type == 0 ? "未知" : LocalConfigureFileMeta.GetObject().GetState(refundorder.pay_platform, refundorder.order_type, refundorder.refund_order_state);
+                                        value = refundorder.trade_type == 0 ? "未知" : LocalConfigureFileMeta.GetObject().GetState(refundorder.pay_platform, refundorder.order_type, refundorder.refund_order_state);
                                         break;
                                     case "total_fee":
                                     case "cash_fee":
@@ -263,20 +263,20 @@ namespace LoginQueryTicketPrinting
                                     case "cash_refund_fee":
                                     case "settlement_refund_fee":
                                     case "coupon_refund_fee":
-                                        tt = (Int64)property.GetValue(obj, null) / 100.0;
+                                        value = (Int64)property.GetValue(obj, null) / 100.0;
                                         break;
                                     case "cash_fee_type":
                                     case "fee_type":
                                     case "refund_fee_type":
-                                        var ff = property.GetValue(obj, null) as string;
-                                        tt = (String.IsNullOrEmpty(ff) || ff == "0") ? "CNY" : property.GetValue(obj, null).ToString();
+                                        var feeType = property.GetValue(obj, null) as string;
+                                        value = (String.IsNullOrEmpty(feeType) || feeType == "0") ? "CNY" : property.GetValue(obj, null).ToString();
                                         break;
                                     default:
-                                        tt = property.GetValue(obj, null);
-                                        tt = tt == null ? "_" : tt;
+                                        value = property.GetValue(obj, null);
+                                        value = value == null ? "_" : value;
                                         break;
                                 }
-                                ws.Cells[i, j].Value = tt;
+                                ws.Cells[i, j].Value = value;
                                 j++;
                             }
 

@@ -43,7 +43,7 @@ namespace LoginQueryTicketPrinting.Tests
                     Assert.False(info.StaffInfos.ContainsKey("S002"));
                     Assert.Equal("南山店", info.GetShopName("S001"));
 
-                    SDKwrapper.CloudPayScurityInit(stored.InitInfo);
+                    SDKwrapper.CloudPaySecurityInit(stored.InitInfo);
 
                     var next = new LoginMsgStored { RequestInfo = new LoginRequest() };
                     next.ResponseInfo = SDKwrapper.CloudPaySecurityLogin(next.RequestInfo);
@@ -84,7 +84,7 @@ namespace LoginQueryTicketPrinting.Tests
                 Assert.NotEqual(-2, unknown.ErrCode);
                 Assert.Contains("activator", unknown.Message);
 
-                Assert.Throws<SDKException>(() => SDKwrapper.CloudPayScurityInit("[]"));
+                Assert.Throws<SDKException>(() => SDKwrapper.CloudPaySecurityInit("[]"));
             }
         }
     }

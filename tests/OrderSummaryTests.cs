@@ -11,7 +11,7 @@ namespace LoginQueryTicketPrinting.Tests
         private static readonly DateTime Day = new DateTime(2026, 12, 1);
 
         /// <summary>
-        /// The steps of SDKwrapper.OrderSummryAllSDK up to its row decoration, which Mono cannot load
+        /// The steps of SDKwrapper.OrderSummaryAllSDK up to its row decoration, which Mono cannot load
         /// because it reads SDKwrapper.Session, whose class holds a MainWindow.
         /// </summary>
         private static OrderSummaryResponse Summary(int statRole, int statType, params string[] shops)

@@ -17,7 +17,7 @@ namespace LoginQueryTicketPrinting.Tests
             string longNo = string.Concat(Enumerable.Repeat(orderNo, 8));
 
             var print = new TicketPrinter();
-            print.AddItem(new StringPrinterItem { PrintWords = "示例商户", WordFond = new Font("新宋体", 10), Alignment = StringAlignment.Center });
+            print.AddItem(new StringPrinterItem { PrintWords = "示例商户", WordFont = new Font("新宋体", 10), Alignment = StringAlignment.Center });
             print.AddItem(new StringPrinterItem { PrintWords = "\n" });
             print.AddItem(new StringPrinterItem { PrintWords = "支付平台：微信支付" });
             print.AddItem(new StringPrinterItem { PrintWords = "支付类型：刷卡支付" });

@@ -32,7 +32,7 @@ namespace LoginQueryTicketPrinting.control
         private readonly ObservableCollection<QueryInfo.StaffInfo> staffbinding = new ObservableCollection<QueryInfo.StaffInfo>();
 	    private QueryTask _query_task;
 	    private OrderDetailRequest _request;
-        private OrderDetailAllSdk _ordre_detail_response;
+        private OrderDetailAllSdk _order_detail_response;
 	    private ObservableCollection<QueryInfoDisplay> _queryInfoDisplays;
         private bool _changedFromButton;
 	    private readonly List<double> _orderColumnsWidth = new List<double>{100, 76, 76, 267, 76, 136, 136, 140, 81, 85};
@@ -66,7 +66,7 @@ namespace LoginQueryTicketPrinting.control
 
 	    private OrderDetailRequest GetOrderQueryRequest()
 	    {
-            if (PayPlanform_Box.SelectedIndex < 0)
+            if (PayPlatform_Box.SelectedIndex < 0)
 	            throw new ArgumentException("请选择支付平台");
 	        if (OrderType_Box.SelectedIndex < 0)
 	            throw new ArgumentException("请选择订单类型");
@@ -76,7 +76,7 @@ namespace LoginQueryTicketPrinting.control
 	            throw new ArgumentException("开始日期不能大于结束日期");
 	        if(start_time.AddMonths(1) < end_time)
 	            throw new ArgumentException("选择日期区间必须在一个月之内");
-	        int pay_platform = PayPlanform_Box.SelectedIndex;
+	        int pay_platform = PayPlatform_Box.SelectedIndex;
 	        int order_type = OrderType_Box.SelectedIndex + 1;
 	        string shop_id = ShopName_Box.SelectedValue as string;
 	        string staff_id = null;
@@ -218,7 +218,7 @@ namespace LoginQueryTicketPrinting.control
 	            {
 	                DispatcherOwner = QuerySessionLogin.MainWindow,
 	                Request = request.ODClone(),
-	                OrdrequeryControl = this
+	                OrderqueryControl = this
 	            };
                 PluginBackGroundWork.GetInstance().AddTask(task);
             }
@@ -367,7 +367,7 @@ namespace LoginQueryTicketPrinting.control
 	        _changedFromButton = false;
         }
 
-	    private void QueryLoginTiime_Click(object sender, RoutedEventArgs e)
+	    private void QueryLoginTime_Click(object sender, RoutedEventArgs e)
 	    {
             _changedFromButton = true;
 	        EndTimePicker.Value = new DateTime?(DateTime.Now);
@@ -401,7 +401,7 @@ namespace LoginQueryTicketPrinting.control
 	        _changedFromButton = false;
         }
 
-	    private void ClearRadioButtonSelceted()
+	    private void ClearRadioButtonSelected()
 	    {
 	        if (!_changedFromButton)
 	        {
@@ -411,19 +411,19 @@ namespace LoginQueryTicketPrinting.control
 
 	    private void QueryStartTimerChanged(object sender, SelectionChangedEventArgs e)
 	    {
-	        ClearRadioButtonSelceted();
+	        ClearRadioButtonSelected();
 	    }
 
 	    private void QueryEndTimerChanged(object sender, SelectionChangedEventArgs e)
 	    {
-	        ClearRadioButtonSelceted();
+	        ClearRadioButtonSelected();
 	    }
 
         private void TotalMoneyPrint_Click(object sender, RoutedEventArgs e)
 	    {
 	        try
 	        {
-	            if (_ordre_detail_response != null && _ordre_detail_response.TotalCount != 0)
+	            if (_order_detail_response != null && _order_detail_response.TotalCount != 0)
 	            {
 	                var print = new TicketPrinter();
 	                LocalConfigureFileMeta config = LocalConfigureFileMeta.GetObject();
@@ -431,13 +431,13 @@ namespace LoginQueryTicketPrinting.control
 	                print.AddItem(new StringPrinterItem
 	                {
 	                    PrintWords = mchName,
-						WordFond = new Font("新宋体", 10),
+						WordFont = new Font("新宋体", 10),
 						Alignment = StringAlignment.Center
 	                });
 	                print.AddItem(new StringPrinterItem
 	                {
 	                    PrintWords = "打印汇总",
-                        WordFond = new Font("新宋体", 9),
+                        WordFont = new Font("新宋体", 9),
 						Alignment = StringAlignment.Center
                     });
 	                var shopName = _shopDisplay[ShopName_Box.SelectedIndex].ShopName;
@@ -452,7 +452,7 @@ namespace LoginQueryTicketPrinting.control
 	                print.AddItem(new StringPrinterItem {PrintWords = "员工姓名：" + staffName});
 	                print.AddItem(new StringPrinterItem
 	                {
-		                PrintWords = "支付平台：" + config.PayPlatform[PayPlanform_Box.SelectedIndex]
+		                PrintWords = "支付平台：" + config.PayPlatform[PayPlatform_Box.SelectedIndex]
 	                });
 	                print.AddItem(new StringPrinterItem
 	                {
@@ -467,15 +467,15 @@ namespace LoginQueryTicketPrinting.control
 	                    PrintWords = "结束时间：" + (EndTimePicker.Value as DateTime?)
 	                });
                     long total_count = _request.query_order_type == 1
-                        ? _ordre_detail_response.overview.total_count
-                        : _ordre_detail_response.overview.refund_count;
+                        ? _order_detail_response.overview.total_count
+                        : _order_detail_response.overview.refund_count;
 	                print.AddItem(new StringPrinterItem
 	                {
 	                    PrintWords = "总 笔 数：" + total_count + "笔"
 	                });
                     double total_fee = _request.query_order_type == 1
-                        ? _ordre_detail_response.overview.TotalAmount
-						: _ordre_detail_response.overview.RefundFeeDisplay;
+                        ? _order_detail_response.overview.TotalAmount
+						: _order_detail_response.overview.RefundFeeDisplay;
 	                print.AddItem(new StringPrinterItem
 	                {
 	                    PrintWords = "总 金 额：" + total_fee + "元"
@@ -518,7 +518,7 @@ namespace LoginQueryTicketPrinting.control
 	            int order_type = _request.query_order_type;
 	            var ele = QueryOrderTable.ItemsSource as List<QueryInfoDisplay>;
 	            var print = new TicketPrinter();
-	            print.AddItem(new StringPrinterItem { PrintWords = "腾讯云支付", WordFond = new Font("新宋体", 10), Alignment = StringAlignment.Center});
+	            print.AddItem(new StringPrinterItem { PrintWords = "腾讯云支付", WordFont = new Font("新宋体", 10), Alignment = StringAlignment.Center});
 	            print.AddItem(new StringPrinterItem { PrintWords = "\n"});
 	            print.AddItem(new StringPrinterItem { PrintWords = "支付平台：" + ele[index].PayPlatform });
 	            print.AddItem(new StringPrinterItem { PrintWords = "支付类型：" + ele[index].TradeType });
@@ -526,18 +526,18 @@ namespace LoginQueryTicketPrinting.control
 	            var config = LocalConfigureFileMeta.GetObject();
 	            string subMchName = config.StoredMsg.out_sub_merchant_name;
 	            print.AddItem(new StringPrinterItem { PrintWords = "商    户：" + subMchName});
-	            print.AddItem(new StringPrinterItem { PrintWords = "店    名：" + _ordre_detail_response.OrderDetails[index].shop_name });
+	            print.AddItem(new StringPrinterItem { PrintWords = "店    名：" + _order_detail_response.OrderDetails[index].shop_name });
 	            print.AddItem(new StringPrinterItem { PrintWords = "收 银 员：" + ele[index].StaffName});
 	            print.AddItem(new StringPrinterItem { PrintWords = "订 单 号：" + ele[index].OutTradeNum });
 	            if (order_type == 2)
 	                print.AddItem(new StringPrinterItem { PrintWords = "退款单号：" + ele[index].OutRefundNum });
 	            if(order_type == 2)
-	                print.AddItem(new StringPrinterItem { PrintWords = "退款时间：" + Utility.NewDate((long)_ordre_detail_response.OrderDetails[index].last_update_time)});
+	                print.AddItem(new StringPrinterItem { PrintWords = "退款时间：" + Utility.NewDate((long)_order_detail_response.OrderDetails[index].last_update_time)});
                 else
-                    print.AddItem(new StringPrinterItem { PrintWords = "销售时间：" + Utility.NewDate((long)_ordre_detail_response.OrderDetails[index].time_end) });
+                    print.AddItem(new StringPrinterItem { PrintWords = "销售时间：" + Utility.NewDate((long)_order_detail_response.OrderDetails[index].time_end) });
 	            double fee = 0;
-                double cashfee = ((double)_ordre_detail_response.OrderDetails[index].cash_fee) / 100;
-	            double refundfee = ((double)_ordre_detail_response.OrderDetails[index].refund_fee) / 100;
+                double cashfee = ((double)_order_detail_response.OrderDetails[index].cash_fee) / 100;
+	            double refundfee = ((double)_order_detail_response.OrderDetails[index].refund_fee) / 100;
                 fee = (order_type == 1) ? cashfee : refundfee;
 				print.AddItem(new StringPrinterItem { PrintWords = "\n"});
 				print.AddItem(new StringPrinterItem { PrintWords = "总    计：" + fee + "元" });
@@ -579,7 +579,7 @@ namespace LoginQueryTicketPrinting.control
 	                var resp = SDKwrapper.CloudPayOrderDetail(Request);
 	                DispatcherOwner.Dispatcher.BeginInvoke(new Action(() =>
 				    {
-                        OrderqueryControl._ordre_detail_response = resp;
+                        OrderqueryControl._order_detail_response = resp;
                         int pageCount = (int)Math.Ceiling(resp.TotalCount / (Request.page_size + 0.0));
 					    OrderqueryControl.DisplayTotalPage = pageCount;
 					    OrderqueryControl.QueryOrderLabelTotalPage.Content = "共 " + pageCount + " 页";
@@ -670,7 +670,7 @@ namespace LoginQueryTicketPrinting.control
         private class ExportTask : BackgroundTask<int>
         {
             public OrderDetailRequest Request { get; set; }
-            public OrderQurey OrdrequeryControl { get; set; }
+            public OrderQurey OrderqueryControl { get; set; }
 
             private int _count;
 
@@ -733,7 +733,7 @@ namespace LoginQueryTicketPrinting.control
                                 };
                                 if (sfd.ShowDialog() == true)
                                 {
-                                    Utility.SaveListtoXlsxwithFliter<OrderDetailSdk>(_items, sfd.FileName, _title_mapping, titles);
+                                    Utility.SaveListtoXlsxwithFilter<OrderDetailSdk>(_items, sfd.FileName, _title_mapping, titles);
                                 }
                             }));
                             break;
@@ -772,7 +772,7 @@ namespace LoginQueryTicketPrinting.control
             private string FileNameHalfPart()
             {
                 var config = LocalConfigureFileMeta.GetObject().StoredMsg;
-                var info = OrdrequeryControl.QuerySessionLogin.SLoginMsgStored.OrderQueryInfo;
+                var info = OrderqueryControl.QuerySessionLogin.SLoginMsgStored.OrderQueryInfo;
                 string subMchName = config.out_sub_merchant_name;
                 string shopName = null;
                 string staffName = null;
@@ -790,8 +790,8 @@ namespace LoginQueryTicketPrinting.control
                 var meta = LocalConfigureFileMeta.GetObject();
                 if (Request.staff_id != null)
                 {
-                    var iinfos = info.StaffInfos[Request.out_shop_id];
-                    foreach (var staffInfo in iinfos)
+                    var staffInfos = info.StaffInfos[Request.out_shop_id];
+                    foreach (var staffInfo in staffInfos)
                     {
                         if (staffInfo.staff_id == Request.staff_id)
                         {

@@ -37,9 +37,9 @@ namespace LoginQueryTicketPrinting.control
             private List<OrderSummaryItem> Items = new List<OrderSummaryItem>();
             // 记录同一个单号查询次数，防止查询过多次
             private int count = 0;
-            public override object DoWork(object argc)
+            public override object DoWork(object argv)
             {
-                bool is_export = (bool)argc;
+                bool is_export = (bool)argv;
                 if (count >= 60)
                 {
                     DispatcherOwner.Dispatcher.BeginInvoke(new Action(() =>
@@ -50,7 +50,7 @@ namespace LoginQueryTicketPrinting.control
                 }
                 try
                 {
-                    var resp = SDKwrapper.OrderSummryAllSDK(Request);
+                    var resp = SDKwrapper.OrderSummaryAllSDK(Request);
                     if (is_export)
                     {
                         Items.AddRange(resp.details);
@@ -68,8 +68,8 @@ namespace LoginQueryTicketPrinting.control
                         DispatcherOwner.Dispatcher.BeginInvoke(new Action(() =>
                         {
                             SummaryControl.SummaryOrderLabelTotalCount.Content = "共 " + resp.total_count + " 条";
-                            SummaryControl.DisPlayTotalPage = (int)Math.Ceiling(resp.total_count / (Request.page_size * 1.0));
-                            SummaryControl.SummaryOrderLabelTotalPage.Content = "共 " + SummaryControl.DisPlayTotalPage + " 页";
+                            SummaryControl.DisplayTotalPage = (int)Math.Ceiling(resp.total_count / (Request.page_size * 1.0));
+                            SummaryControl.SummaryOrderLabelTotalPage.Content = "共 " + SummaryControl.DisplayTotalPage + " 页";
                             SummaryControl.CurrentPage_Text.Text = Request.page_num.ToString();
                             if (resp.total_count == 0)
                             {
@@ -159,17 +159,17 @@ namespace LoginQueryTicketPrinting.control
                         var infos = typeof(OrderSummaryItem).GetProperties();
                         int col = 1;
                         int row = 1;
-                        foreach(PropertyInfo p2 in infos)
+                        foreach(PropertyInfo property in infos)
                         {
-                            if (!skip.Contains(p2.Name))
+                            if (!skip.Contains(property.Name))
                             {
-                                if (mapDict.ContainsKey(p2.Name))
+                                if (mapDict.ContainsKey(property.Name))
                                 {
-                                    sheet.Cells[row, col].Value = mapDict[p2.Name];
+                                    sheet.Cells[row, col].Value = mapDict[property.Name];
                                 }
                                 else
                                 {
-                                    sheet.Cells[row, col].Value = p2.Name;
+                                    sheet.Cells[row, col].Value = property.Name;
                                 }
                                 col++;
                             }
@@ -178,11 +178,11 @@ namespace LoginQueryTicketPrinting.control
                         {
                             row++;
                             col = 1;
-                            foreach (PropertyInfo p2 in infos)
+                            foreach (PropertyInfo property in infos)
                             {
-                                if (!skip.Contains(p2.Name))
+                                if (!skip.Contains(property.Name))
                                 {
-                                    sheet.Cells[row, col++].Value = p2.GetValue(item, null);
+                                    sheet.Cells[row, col++].Value = property.GetValue(item, null);
                                 }
                             }
 
@@ -247,7 +247,7 @@ namespace LoginQueryTicketPrinting.control
             _changedFromButton = false;
         }
 
-        private void ClearRadioButtonSelceted()
+        private void ClearRadioButtonSelected()
         {
             if (!_changedFromButton)
             {
@@ -257,7 +257,7 @@ namespace LoginQueryTicketPrinting.control
 
         private void SummaryTime_Changed(object sender, SelectionChangedEventArgs e)
         {
-            ClearRadioButtonSelceted();
+            ClearRadioButtonSelected();
         }
 
         public void ShopBinding()
@@ -271,7 +271,7 @@ namespace LoginQueryTicketPrinting.control
                     Content = "全部"
                 };
                 AllShopCheckBox.Checked += AllShopSelect;
-                AllShopCheckBox.Unchecked += ClearShopSelcet;
+                AllShopCheckBox.Unchecked += ClearShopSelect;
                 MultiShopSelect.Items.Add(AllShopCheckBox);
                 foreach (QueryInfo.ShopInfo shop in binded_shops)
                 {
@@ -298,7 +298,7 @@ namespace LoginQueryTicketPrinting.control
             _clear_and_all_flag = false;
         }
 
-        private void ClearShopSelcet(object sender, EventArgs e)
+        private void ClearShopSelect(object sender, EventArgs e)
         {
             _clear_and_all_flag = true;
             // 将全部选中取消，其余选项全部取消
@@ -319,9 +319,9 @@ namespace LoginQueryTicketPrinting.control
                 return;
             }
             ItemCollection checkboxs = MultiShopSelect.Items;
-            ((CheckBox)checkboxs[0]).Unchecked -= ClearShopSelcet;
+            ((CheckBox)checkboxs[0]).Unchecked -= ClearShopSelect;
             ((CheckBox)checkboxs[0]).IsChecked = false;
-            ((CheckBox)checkboxs[0]).Unchecked += ClearShopSelcet;
+            ((CheckBox)checkboxs[0]).Unchecked += ClearShopSelect;
         }
 
         private OrderSummaryRequest GetRequest()
@@ -373,11 +373,11 @@ namespace LoginQueryTicketPrinting.control
             }
             OrderSummaryRequest request = new OrderSummaryRequest()
             {
-                pay_platform = PayPlanform_Box.SelectedIndex,
+                pay_platform = PayPlatform_Box.SelectedIndex,
                 trade_type = trade_type,
                 start_time = start_time_opt == null ? 0 : (ulong)Utility.GetTimestamp(start_time_opt.Value),
                 end_time = (ulong)Utility.GetTimestamp(EndTime_Picker.SelectedDate.Value),
-                page_size = (uint)DisPlayPageSize(),
+                page_size = (uint)DisplayPageSize(),
                 shops = queryShops,
                 page_num = 1,
                 stat_role = stat_role,
@@ -386,7 +386,7 @@ namespace LoginQueryTicketPrinting.control
             return request;
         }
 
-        private int DisPlayPageSize()
+        private int DisplayPageSize()
         {
             return Convert.ToInt32((CountSelect_Box.SelectedItem as ComboBoxItem).Content as string);
         }
@@ -438,7 +438,7 @@ namespace LoginQueryTicketPrinting.control
 
         private void PNJEnabled(int display_page)
         {
-            if (display_page < DisPlayTotalPage)
+            if (display_page < DisplayTotalPage)
             {
                 NextPageSummary_Button.IsEnabled = true;
             }
@@ -446,13 +446,13 @@ namespace LoginQueryTicketPrinting.control
             {
                 PreviousPageSummary_Button.IsEnabled = true;
             }
-            if (display_page <= DisPlayTotalPage && display_page >= 1)
+            if (display_page <= DisplayTotalPage && display_page >= 1)
             {
                 JumpPageSummary_Button.IsEnabled = true;
             }
         }
 
-        private int DisPlayTotalPage { get; set; }
+        private int DisplayTotalPage { get; set; }
 
         private void PreviousPageSummary_Click(object sender, RoutedEventArgs e)
         {
@@ -475,7 +475,7 @@ namespace LoginQueryTicketPrinting.control
             {
                 return;
             }
-            if (_request.page_num + 1 > DisPlayTotalPage)
+            if (_request.page_num + 1 > DisplayTotalPage)
             {
                 NextPageSummary_Button.IsEnabled = false;
                 return;
@@ -493,7 +493,7 @@ namespace LoginQueryTicketPrinting.control
             try
             {
                 int desPage = Convert.ToInt32(CurrentPage_Text.Text);
-                if(desPage < 1 || desPage > DisPlayTotalPage)
+                if(desPage < 1 || desPage > DisplayTotalPage)
                 {
                     JumpPageSummary_Button.IsEnabled = false;
                     return;
@@ -512,7 +512,7 @@ namespace LoginQueryTicketPrinting.control
                 return;
             }
             _request.page_num = 1;
-            _request.page_size = (uint)DisPlayPageSize();
+            _request.page_size = (uint)DisplayPageSize();
             do_task();
         }
 
@@ -525,7 +525,7 @@ namespace LoginQueryTicketPrinting.control
             try
             {
                 int desPage = Convert.ToInt32(CurrentPage_Text.Text);
-                if (desPage < 1 || desPage > DisPlayTotalPage)
+                if (desPage < 1 || desPage > DisplayTotalPage)
                 {
                     JumpPageSummary_Button.IsEnabled = false;
                 }
@@ -563,14 +563,14 @@ namespace LoginQueryTicketPrinting.control
 
         private string FilePath()
         {
-            var pay_plat = (PayPlanform_Box.SelectedItem as ComboBoxItem).Content as string;
+            var pay_plat = (PayPlatform_Box.SelectedItem as ComboBoxItem).Content as string;
             var trade_type = (TradeType_Box.SelectedItem as ComboBoxItem).Content as string;
-            var fil_name = ((pay_plat == "全部" ? "" : pay_plat + "_") + (trade_type == "全部" ? "" : trade_type + "_"))
+            var file_name = ((pay_plat == "全部" ? "" : pay_plat + "_") + (trade_type == "全部" ? "" : trade_type + "_"))
                 + StartTime_Picker.SelectedDate?.ToString("yyyyMMdd", System.Globalization.DateTimeFormatInfo.InvariantInfo) + "_"
                 + EndTime_Picker.SelectedDate?.ToString("yyyyMMdd", System.Globalization.DateTimeFormatInfo.InvariantInfo);
             var sfd = new Microsoft.Win32.SaveFileDialog()
             {
-                FileName = fil_name + ".xlsx",
+                FileName = file_name + ".xlsx",
                 DefaultExt = ".csv",
                 Filter = "Text documents (.xlsx)|*.xlsx"
             };
@@ -647,7 +647,7 @@ namespace LoginQueryTicketPrinting.control
                 printer.AddItem(new StringPrinterItem
                 {
                     PrintWords = "腾讯云支付",
-                    WordFond = new System.Drawing.Font("新宋体", 10),
+                    WordFont = new System.Drawing.Font("新宋体", 10),
                     Alignment = System.Drawing.StringAlignment
                     .Center
                 });

@@ -18,12 +18,12 @@ namespace LoginQueryTicketPrinting.control
             this.InitializeComponent();
         }
 
-        public void TDCodeGenerae_Click(object sender, RoutedEventArgs e)
+        public void TDCodeGenerate_Click(object sender, RoutedEventArgs e)
         {
             // 已经登录，则要停止定时任务
             if (StaffSessionLogin.CurrentState == LoginState.LOGINSUCCSEE)
             {
-                StaffSessionLogin.DisbelQueryAndSetting();
+                StaffSessionLogin.DisableQueryAndSetting();
             }
 
             LoginRequest loginReq = new LoginRequest();
@@ -32,7 +32,7 @@ namespace LoginQueryTicketPrinting.control
             if (StaffSessionLogin.SecurityLogin() == 0)
             {
                 tdImage.Source = Utility.CreateTDCode(StaffSessionLogin.SLoginMsgStored.ResponseInfo.QrCodeUrl, 5);
-                TDcodVisibile();
+                TDCodeVisible();
                 tips_msg.Visibility = Visibility.Visible;
                 GetTDcode.Visibility = Visibility.Hidden;
 
@@ -45,7 +45,7 @@ namespace LoginQueryTicketPrinting.control
             GetTDcode.Visibility = Visibility.Visible;
         }
 
-        public void TDcodVisibile()
+        public void TDCodeVisible()
         {
             tdImage.Visibility = Visibility.Visible;
         }
