@@ -66,8 +66,7 @@ namespace LoginQueryTicketPrinting
         public T Peek()
         {
             // Throws ArgumentOutOfRangeException on an empty queue, so callers check Count first.
-            T frontItem = data[0];
-            return frontItem;
+            return data[0];
         }
 
         public int Count()

@@ -82,7 +82,7 @@ namespace LoginQueryTicketPrinting
             int ret = cloud_pay_security_login_check(reqByteArray, buf, buf.Length);
             if (ret >= 0)
             {
-                return new LoginCheckResponse(Utility.GetString(buf)) { Init = ret > 0 ? true : false };
+                return new LoginCheckResponse(Utility.GetString(buf)) { Init = ret > 0 };
             }
             throw new SDKException(GetErrMsg(), ret);
         }
@@ -101,7 +101,7 @@ namespace LoginQueryTicketPrinting
             byte[] buf = new byte[req.page_size * 64 * 1024];
             string reqJson = Utility.GetJson<OrderDetailRequest>(req);
             log.Info("查询请求：" + reqJson);
-            int ret = cloud_pay_order_detail(Utility.String2Utf8(Utility.GetJson<OrderDetailRequest>(req)), buf, buf.Length);
+            int ret = cloud_pay_order_detail(Utility.String2Utf8(reqJson), buf, buf.Length);
             if (ret == 0)
             {
                 String res = Utility.GetString(buf);
@@ -152,7 +152,7 @@ namespace LoginQueryTicketPrinting
             byte[] buf = new byte[req.page_size * 64 * 1024];
             string reqJson = Utility.GetJson<OrderSummaryRequest>(req);
             log.Info("汇总查询请求：" + reqJson);
-            int ret = cloud_pay_order_stat(Utility.String2Utf8(Utility.GetJson<OrderSummaryRequest>(req)), buf, buf.Length);
+            int ret = cloud_pay_order_stat(Utility.String2Utf8(reqJson), buf, buf.Length);
             if (ret == 0)
             {
                 String res = Utility.GetString(buf);

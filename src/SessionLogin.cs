@@ -135,7 +135,7 @@ namespace LoginQueryTicketPrinting
         public void LoginCheckSuccess()
         {
             SLoginMsgStored.InitQueryInfo();
-            if (!(bool)Localcfm)
+            if (!Localcfm)
             {
                 var managerTypes = SLoginMsgStored.OrderQueryInfo.ManagerType;
                 if(!managerTypes.Contains((int)ManagerType.kManagerTypeShopManager) && !managerTypes.Contains((int)ManagerType.kManagerTypeMchManager) )
@@ -163,7 +163,7 @@ namespace LoginQueryTicketPrinting
         public int LoginInit()
         {
             string initInfo; 
-            if (SLoginMsgStored.CheckRespInfo.Init == true)
+            if (SLoginMsgStored.CheckRespInfo.Init)
             {
                 log.InfoFormat("首次配置信息返回值为：{0}", SLoginMsgStored.CheckRespInfo.ToString());
                 initInfo = SLoginMsgStored.InitInfo;
@@ -245,8 +245,6 @@ namespace LoginQueryTicketPrinting
         public void DisableQueryAndSetting()
         {
             _mainWindow.MenuVisibilityCollapsed();
-            return;
-
         }
 
         public MainWindow MainWindow

@@ -54,7 +54,7 @@ namespace LoginQueryTicketPrinting
                 return datetime;
 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return datetime;
             }

@@ -88,16 +88,13 @@ namespace LoginQueryTicketPrinting.control
 	        }
 	        else
 	        {
-	            var dd = StaffNameAndId.SelectedIndex;
-	            if (shop_id != null && dd != 0)
+	            if (shop_id != null && StaffNameAndId.SelectedIndex != 0)
 	            {
 	                staff_id = StaffNameOrIDisplay.SelectedValue as string;
 	                query_type = 1;
 	            }
 	        }
 
-            DateTime starttime = StartTimePicker.Value.Value;
-	        DateTime endtime = EndTimePicker.Value.Value;
 	        uint count = Convert.ToUInt32((CountSelect_Box.SelectedItem as ComboBoxItem).Content as string);
 	        int type = PayType_Box.SelectedIndex;
             int transactiontype = type == 3? 8:type;
@@ -106,8 +103,8 @@ namespace LoginQueryTicketPrinting.control
 	        {
                 pay_platform = pay_platform,
 	            query_order_type = order_type,
-	            start_time = (ulong)Utility.GetTimestamp(starttime),
-	            end_time = (ulong)Utility.GetTimestamp(endtime),
+	            start_time = (ulong)Utility.GetTimestamp(start_time),
+	            end_time = (ulong)Utility.GetTimestamp(end_time),
 				out_shop_id = shop_id,
 	            page_num = 1,
 				page_size = count,
@@ -198,7 +195,7 @@ namespace LoginQueryTicketPrinting.control
 	                do_task();
 	            }
 	        }
-	        catch (Exception ex)
+	        catch (Exception)
 	        {
 	            MessageBox.Show("输入格式错误");
 	        }
@@ -346,32 +343,32 @@ namespace LoginQueryTicketPrinting.control
         private void QueryDay_OnClick(object sender, RoutedEventArgs e)
 	    {
             _changedFromButton = true;
-	        StartTimePicker.Value = new DateTime?(DateTime.Now.AddDays(-1));
-	        EndTimePicker.Value = new DateTime?(DateTime.Now);
+	        StartTimePicker.Value = DateTime.Now.AddDays(-1);
+	        EndTimePicker.Value = DateTime.Now;
 	        _changedFromButton = false;
         }
 
 	    private void QueryWeek_OnClick(object sender, RoutedEventArgs e)
 	    {
             _changedFromButton = true;
-	        EndTimePicker.Value = new DateTime?(DateTime.Now);
-	        StartTimePicker.Value = new DateTime?(DateTime.Now.AddDays(-7));
+	        EndTimePicker.Value = DateTime.Now;
+	        StartTimePicker.Value = DateTime.Now.AddDays(-7);
 	        _changedFromButton = false;
         }
 
 	    private void QueryMonth_OnClick(object sender, RoutedEventArgs e)
 	    {
             _changedFromButton = true;
-	        EndTimePicker.Value = new DateTime?(DateTime.Now);
-	        StartTimePicker.Value = new DateTime?(DateTime.Now.AddMonths(-1));
+	        EndTimePicker.Value = DateTime.Now;
+	        StartTimePicker.Value = DateTime.Now.AddMonths(-1);
 	        _changedFromButton = false;
         }
 
 	    private void QueryLoginTime_Click(object sender, RoutedEventArgs e)
 	    {
             _changedFromButton = true;
-	        EndTimePicker.Value = new DateTime?(DateTime.Now);
-	        StartTimePicker.Value = new DateTime?(QuerySessionLogin.LoginTime);
+	        EndTimePicker.Value = DateTime.Now;
+	        StartTimePicker.Value = QuerySessionLogin.LoginTime;
 	        _changedFromButton = false;
         }
 
@@ -380,23 +377,23 @@ namespace LoginQueryTicketPrinting.control
 	        _changedFromButton = true;
             if (this.NearTime.SelectedIndex == 0)
             {
-                this.StartTimePicker.Value = new DateTime?(DateTime.Now.AddDays(-1));
-                this.EndTimePicker.Value = new DateTime?(DateTime.Now);
+                this.StartTimePicker.Value = DateTime.Now.AddDays(-1);
+                this.EndTimePicker.Value = DateTime.Now;
             }
             else if (this.NearTime.SelectedIndex == 1)
             {
-                this.EndTimePicker.Value = new DateTime?(DateTime.Now);
-                this.StartTimePicker.Value = new DateTime?(DateTime.Now.AddDays(-7));
+                this.EndTimePicker.Value = DateTime.Now;
+                this.StartTimePicker.Value = DateTime.Now.AddDays(-7);
             }
             else if (this.NearTime.SelectedIndex == 2)
             {
-                this.EndTimePicker.Value = new DateTime?(DateTime.Now);
-                this.StartTimePicker.Value = new DateTime?(DateTime.Now.AddMonths(-1));
+                this.EndTimePicker.Value = DateTime.Now;
+                this.StartTimePicker.Value = DateTime.Now.AddMonths(-1);
             }
             else if (this.NearTime.SelectedIndex == 3)
             {
-                this.EndTimePicker.Value = new DateTime?(DateTime.Now);
-                this.StartTimePicker.Value = new DateTime?(QuerySessionLogin.LoginTime);
+                this.EndTimePicker.Value = DateTime.Now;
+                this.StartTimePicker.Value = QuerySessionLogin.LoginTime;
             }
 	        _changedFromButton = false;
         }
@@ -460,11 +457,11 @@ namespace LoginQueryTicketPrinting.control
 	                });
 	                print.AddItem(new StringPrinterItem
 	                {
-	                    PrintWords = "开始时间：" + (StartTimePicker.Value as DateTime?)
+	                    PrintWords = "开始时间：" + StartTimePicker.Value
 	                });
 	                print.AddItem(new StringPrinterItem
 	                {
-	                    PrintWords = "结束时间：" + (EndTimePicker.Value as DateTime?)
+	                    PrintWords = "结束时间：" + EndTimePicker.Value
 	                });
                     long total_count = _request.query_order_type == 1
                         ? _order_detail_response.overview.total_count
@@ -485,7 +482,7 @@ namespace LoginQueryTicketPrinting.control
 	            else
 	                MessageBox.Show("打印内容不能为空");
 	        }
-	        catch (Exception exception)
+	        catch (Exception)
 	        {
 	            MessageBox.Show("打印失败");
 	        }
@@ -535,10 +532,9 @@ namespace LoginQueryTicketPrinting.control
 	                print.AddItem(new StringPrinterItem { PrintWords = "退款时间：" + Utility.NewDate((long)_order_detail_response.OrderDetails[index].last_update_time)});
                 else
                     print.AddItem(new StringPrinterItem { PrintWords = "销售时间：" + Utility.NewDate((long)_order_detail_response.OrderDetails[index].time_end) });
-	            double fee = 0;
                 double cashfee = ((double)_order_detail_response.OrderDetails[index].cash_fee) / 100;
 	            double refundfee = ((double)_order_detail_response.OrderDetails[index].refund_fee) / 100;
-                fee = (order_type == 1) ? cashfee : refundfee;
+                double fee = (order_type == 1) ? cashfee : refundfee;
 				print.AddItem(new StringPrinterItem { PrintWords = "\n"});
 				print.AddItem(new StringPrinterItem { PrintWords = "总    计：" + fee + "元" });
                 print.AddItem(new StringPrinterItem { PrintWords = "-------------------------------------------", LineFeed = false});
@@ -546,7 +542,7 @@ namespace LoginQueryTicketPrinting.control
                 print.AddItem(new StringPrinterItem { PrintWords = string.Format("由{0}提供收银服务",outMchName)});
                 print.Print();
 	        }
-	        catch (Exception exception)
+	        catch (Exception)
 	        {
 	            MessageBox.Show("打印失败");
 	        }
@@ -610,8 +606,7 @@ namespace LoginQueryTicketPrinting.control
                                 ele.OutRefundNum = detail.out_refund_no;
 						        ulong endtimeorupdatetime = querytype ? detail.time_end : detail.last_update_time;
 						        ele.Endtime = Utility.NewDate((long) endtimeorupdatetime).ToString();
-						        ulong starteime = detail.create_time;
-						        ele.Starttime = Utility.NewDate((long) starteime).ToString();
+						        ele.Starttime = Utility.NewDate((long) detail.create_time).ToString();
 						        ele.State = config.GetState(detail.pay_platform, detail.order_type,
 						            querytype ? detail.order_state : detail.refund_order_state);
 						        ele.StaffId = detail.staff_id;
