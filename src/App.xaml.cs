@@ -1,10 +1,8 @@
-using System;
 using System.Reflection;
 using System.Windows;
 using System.Windows.Threading;
 using log4net;
 using log4net.Config;
-using log4net.Repository.Hierarchy;
 
 namespace LoginQueryTicketPrinting
 {

@@ -3,8 +3,6 @@
  * lookups. JObject.Parse throws unless the text is a JSON object. GetValue returns null for a path
  * that does not match, and its string cast throws when the path selects an object or array.
  */
-using System;
-
 namespace LoginQueryTicketPrinting
 {
     public class LoginResponse

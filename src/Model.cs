@@ -7,8 +7,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using System.Windows.Controls;
 
 namespace LoginQueryTicketPrinting
 {

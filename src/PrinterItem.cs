@@ -1,8 +1,6 @@
-using log4net;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Drawing.Printing;
 
 namespace LoginQueryTicketPrinting
 {

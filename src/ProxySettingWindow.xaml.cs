@@ -3,8 +3,6 @@
  * and leaves any earlier Setted value in place. Because the window is hidden rather than closed,
  * the caller can still read its fields and show it again.
  */
-using System.Windows.Controls;
-
 namespace LoginQueryTicketPrinting
 {
     /// <summary>

@@ -3,8 +3,6 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using System.Windows;
-using System.Windows.Media.Animation;
 
 namespace LoginQueryTicketPrinting
 {

@@ -5,7 +5,6 @@ using System.Reflection;
 using System.Windows;
 using System.Windows.Threading;
 using Newtonsoft.Json.Linq;
-using System.Windows.Controls;
 
 namespace LoginQueryTicketPrinting
 {

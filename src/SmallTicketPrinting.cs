@@ -2,13 +2,9 @@ using System;
 using System.Text;
 using System.IO;
 using System.Net;
-using System.Security.Cryptography;
 using System.Collections.Generic;
 using System.Threading;
-using LoginQueryTicketPrinting;
 using Newtonsoft.Json.Linq;
-using System.Net.Sockets;
-using log4net;
 using System.Drawing.Printing;
 using System.Drawing;
 namespace LoginQueryTicketPrinting

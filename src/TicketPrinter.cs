@@ -1,9 +1,7 @@
-using Newtonsoft.Json.Linq;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Printing;
 using System.Reflection;
-using ThoughtWorks.QRCode.Codec;
 using log4net;
 
 namespace LoginQueryTicketPrinting

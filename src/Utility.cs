@@ -2,19 +2,15 @@ using Newtonsoft.Json;
 
 using System;
 using System.Collections.Generic;
-using System.Dynamic;
 using System.Text;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Drawing;
-using System.Drawing.Imaging;
 using ThoughtWorks.QRCode.Codec;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.IO;
-using Microsoft.Win32;
 using OfficeOpenXml;
-using OfficeOpenXml.Style;
 using System.Windows;
 
 namespace LoginQueryTicketPrinting

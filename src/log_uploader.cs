@@ -1,7 +1,5 @@
 using log4net.Appender;
 using log4net.Core;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 
 
 namespace LoginQueryTicketPrinting

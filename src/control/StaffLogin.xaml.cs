@@ -1,10 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using Newtonsoft.Json;
-using log4net;
-using ThoughtWorks.QRCode.Codec;
-using System.Drawing.Imaging;
-using System.Security.Cryptography;
 
 namespace LoginQueryTicketPrinting.control
 {
