@@ -48,7 +48,7 @@ namespace LoginQueryTicketPrinting.Tests
         {
             using (new CloudPayStub(Orders()))
             {
-                var resp = Summary(12, 5, "S001", "S002");
+                var resp = Summary((int)StateRole.kRoleShop, (int)StateType.kDailySum, "S001", "S002");
                 Assert.Equal(2, resp.total_count);
                 var south = resp.details[0];
                 Assert.Equal("S001", south.out_shop_id);
@@ -68,7 +68,7 @@ namespace LoginQueryTicketPrinting.Tests
         {
             using (new CloudPayStub(Orders()))
             {
-                var resp = Summary(11, 9, "S001");
+                var resp = Summary((int)StateRole.kRoleSubMch, (int)StateType.kDailyEach, "S001");
                 Assert.Equal(3, resp.total_count);
                 Assert.Equal(new long[] { 1000, 2000, 0 }, resp.details.Select(d => d.success_amount));
                 Assert.Equal(new long[] { 0, 300, 0 }, resp.details.Select(d => d.refund_amount));
